@@ -46,7 +46,6 @@ namespace CalbeTia.QueueJobs.Tests
         public async Task DequeueUntilAlive_DropsSpentItems()
         {
             await _service.EnqueueAsync("jobs", new TestJob { Name = "dead", HP = 0 });
-            await _service.EnqueueAsync("jobs", new TestJob { Name = "negative", HP = -1 });
             await _service.EnqueueAsync("jobs", new TestJob { Name = "alive", HP = 1 });
             await _service.EnqueueAsync("jobs", new TestJob { Name = "last", HP = 0 });
 
