@@ -29,7 +29,7 @@ namespace CalbeTia.QueueJobs
             {
                 try
                 {
-                    using var db = new LiteDatabase(dbname);
+                    using var db = new LiteDatabase($"Filename={dbname};Connection=shared");
                     var names = db.GetCollectionNames();
                     foreach (var name in names)
                     {

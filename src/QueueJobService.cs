@@ -39,9 +39,11 @@ namespace CalbeTia.QueueJobs
 
             try
             {
-                using var db = new LiteDatabase(DB_PATH);
+                using var db = new LiteDatabase($"Filename={DB_PATH};Connection=shared");
+                db.BeginTrans();
                 var col = db.GetCollection<TItem>(jobName);
                 col.Insert(item);
+                db.Commit();
                 _logger.LogDebug($"Item.Id={item.Id}进入队列");
             }
             catch (Exception ex)
@@ -71,7 +73,8 @@ namespace CalbeTia.QueueJobs
 
             try
             {
-                using var db = new LiteDatabase(DB_PATH);
+                using var db = new LiteDatabase($"Filename={DB_PATH};Connection=shared");
+                db.BeginTrans();
                 var col = db.GetCollection<TItem>(jobName);
                 TItem item = col.FindAll().FirstOrDefault();
                 if (item != null)
@@ -79,6 +82,7 @@ namespace CalbeTia.QueueJobs
                     col.DeleteMany(x => x.Id == item.Id);
                     _logger.LogDebug($"Item.Id={item.Id}出队");
                 }
+                db.Commit();
                 return Task.FromResult(item);
             }
             catch (Exception ex)
@@ -105,7 +109,8 @@ namespace CalbeTia.QueueJobs
 
             try
             {
-                using var db = new LiteDatabase(DB_PATH);
+                using var db = new LiteDatabase($"Filename={DB_PATH};Connection=shared");
+                db.BeginTrans();
                 var col = db.GetCollection<TItem>(jobName);
                 // 循环
                 while (true)
@@ -113,6 +118,7 @@ namespace CalbeTia.QueueJobs
                     TItem item = col.FindAll().FirstOrDefault();
                     if (item == null)
                     {
+                        db.Commit();
                         return Task.FromResult<TItem>(null);
                     }
                     // 出队（无论该JobItem是否在祖宗十八代面前走一遭）
@@ -122,6 +128,7 @@ namespace CalbeTia.QueueJobs
                     // 如果该JobItem合格出队，返回
                     if (item.HP > 0)
                     {
+                        db.Commit();
                         return Task.FromResult(item);
                     }
                     // 如果该JobItem不合格出队...
@@ -148,9 +155,11 @@ namespace CalbeTia.QueueJobs
                 throw new ArgumentException($"'{nameof(jobName)}' cannot be null or empty", nameof(jobName));
             }
 
-            using var db = new LiteDatabase(DB_PATH);
+            using var db = new LiteDatabase($"Filename={DB_PATH};Connection=shared");
+            db.BeginTrans();
             var col = db.GetCollection<JobItem>(jobName);
             col.DeleteAll();
+            db.Commit();
         }
     }
 }

@@ -2,6 +2,7 @@ using Microsoft.Extensions.Logging.Abstractions;
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -29,6 +30,32 @@ namespace CalbeTia.QueueJobs.Tests
             Assert.True(await _service.EnqueueAsync("jobs", new TestJob { Name = "a" }));
 
             Assert.Equal("a", (await _service.DequeueAsync<TestJob>("jobs")).Name);
+        }
+
+        [Fact]
+        public async Task CallsFromSeveralThreadsAndDetectorAtOnce_LoseAndRepeatNoItem()
+        {
+            var names = Enumerable.Range(0, 200).Select(i => i.ToString()).ToList();
+            var detector = new QueueDbCorruptionDector(NullLogger<QueueDbCorruptionDector>.Instance);
+            var raised = 0;
+            detector.OnQueueDbCorrupt += (string dbname, ref int failedCount) =>
+            {
+                raised++;
+                return Task.FromException(new OperationCanceledException());    // ends the loop
+            };
+            var detection = detector.StartDetectionAsync(maxCount: 0, delayEachTurn: 1);
+
+            var enqueued = await Task.WhenAll(names.Select(name => Task.Factory.StartNew(() => _service.EnqueueAsync("jobs", new TestJob { Name = name }).Result, TaskCreationOptions.LongRunning)));
+            var dequeued = await Task.WhenAll(names.Select((name, i) => Task.Factory.StartNew(() => (i % 2 == 0 ? _service.DequeueAsync<TestJob>("jobs") : _service.DequeueUntilAliveAsync<TestJob>("jobs")).Result, TaskCreationOptions.LongRunning)));
+
+            var raisedDuringCalls = raised;
+            File.WriteAllText("junk.db", new string('x', 8192));
+            File.Move("junk.db", QueueJobService.DB_PATH, true);    // at once, so that the detector never opens a half-written file
+            await Assert.ThrowsAsync<OperationCanceledException>(() => detection);
+
+            Assert.All(enqueued, Assert.True);
+            Assert.Equal(names.OrderBy(name => name), dequeued.Select(item => item?.Name).OrderBy(name => name));
+            Assert.Equal(0, raisedDuringCalls);
         }
 
         [Fact]
