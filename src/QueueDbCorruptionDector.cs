@@ -34,7 +34,7 @@ namespace CalbeTia.QueueJobs
                     foreach (var name in names)
                     {
                         var col = db.GetCollection(name);
-                        var item = col.FindOne(e => true);
+                        col.FindOne(e => true);
                     }
 
                     failedCount = 0;    // 重置连续失败次数统计
